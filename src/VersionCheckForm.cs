@@ -25,7 +25,7 @@ namespace EvneRio
             MinimizeBox = false;
             Width = 560;
             Height = 390;
-            BackColor = EcTheme.Background;
+            BackColor = FreeTheme.Background;
             Font = new System.Drawing.Font("Segoe UI", 9F, System.Drawing.FontStyle.Regular);
 
             System.Windows.Forms.Label titleLabel = new System.Windows.Forms.Label();
@@ -34,7 +34,7 @@ namespace EvneRio
             titleLabel.Top = 28;
             titleLabel.Width = 480;
             titleLabel.Height = 34;
-            titleLabel.ForeColor = versionResult.IsUpdateRequired ? System.Drawing.Color.FromArgb(255, 193, 84) : EcTheme.Text;
+            titleLabel.ForeColor = versionResult.IsUpdateRequired ? System.Drawing.Color.FromArgb(255, 193, 84) : FreeTheme.Text;
             titleLabel.Font = new System.Drawing.Font("Segoe UI", 17F, System.Drawing.FontStyle.Bold);
 
             System.Windows.Forms.Label msgLabel = new System.Windows.Forms.Label();
@@ -43,7 +43,7 @@ namespace EvneRio
             msgLabel.Top = 72;
             msgLabel.Width = 480;
             msgLabel.Height = 56;
-            msgLabel.ForeColor = EcTheme.MutedText;
+            msgLabel.ForeColor = FreeTheme.MutedText;
             msgLabel.Font = new System.Drawing.Font("Segoe UI", 9F, System.Drawing.FontStyle.Regular);
 
             System.Windows.Forms.Label versionInfo = new System.Windows.Forms.Label();
@@ -55,7 +55,7 @@ namespace EvneRio
             versionInfo.Top = 142;
             versionInfo.Width = 480;
             versionInfo.Height = 80;
-            versionInfo.ForeColor = EcTheme.Text;
+            versionInfo.ForeColor = FreeTheme.Text;
             versionInfo.Font = new System.Drawing.Font("Segoe UI", 9.5F, System.Drawing.FontStyle.Bold);
 
             statusLabel = new System.Windows.Forms.Label();
@@ -64,7 +64,7 @@ namespace EvneRio
             statusLabel.Top = 220;
             statusLabel.Width = 480;
             statusLabel.Height = 24;
-            statusLabel.ForeColor = EcTheme.MutedText;
+            statusLabel.ForeColor = FreeTheme.MutedText;
             statusLabel.Font = new System.Drawing.Font("Segoe UI", 8.5F, System.Drawing.FontStyle.Regular);
 
             progressBar = new System.Windows.Forms.ProgressBar();
@@ -84,7 +84,7 @@ namespace EvneRio
             downloadButton.Top = 292;
             downloadButton.Width = 160;
             downloadButton.Height = 38;
-            downloadButton.BackColor = EcTheme.Accent;
+            downloadButton.BackColor = FreeTheme.Accent;
             downloadButton.ForeColor = System.Drawing.Color.White;
             downloadButton.FlatStyle = System.Windows.Forms.FlatStyle.Flat;
 
@@ -109,7 +109,7 @@ namespace EvneRio
             exitButton.ForeColor = System.Drawing.Color.White;
             exitButton.FlatStyle = System.Windows.Forms.FlatStyle.Flat;
 
-            downloadButton.FlatAppearance.BorderColor = EcTheme.Accent;
+            downloadButton.FlatAppearance.BorderColor = FreeTheme.Accent;
             continueButton.FlatAppearance.BorderColor = System.Drawing.Color.FromArgb(58, 66, 76);
             exitButton.FlatAppearance.BorderColor = System.Drawing.Color.FromArgb(58, 66, 76);
 

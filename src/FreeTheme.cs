@@ -3,7 +3,7 @@ using System.Windows.Forms;
 
 namespace EvneRio
 {
-    public static class EcTheme
+    public static class FreeTheme
     {
         public static readonly Color Background = Color.FromArgb(11, 13, 15);
         public static readonly Color Panel = Color.FromArgb(18, 21, 24);
@@ -16,12 +16,12 @@ namespace EvneRio
         public static readonly Color Warning = Color.FromArgb(255, 190, 70);
         public static Color Accent => Color.FromArgb(237, 28, 36);
 
-        public static Font FontRegular(float size)
+        public static Font Regular(float size)
         {
             return new Font("Segoe UI", size, FontStyle.Regular);
         }
 
-        public static Font FontBold(float size)
+        public static Font Bold(float size)
         {
             return new Font("Segoe UI", size, FontStyle.Bold);
         }
@@ -38,7 +38,7 @@ namespace EvneRio
             button.FlatAppearance.BorderSize = 1;
             button.BackColor = accent ? Accent : PanelAlt;
             button.ForeColor = Text;
-            button.Font = FontBold(9F);
+            button.Font = Bold(9F);
             button.Cursor = Cursors.Hand;
         }
 
@@ -64,8 +64,22 @@ namespace EvneRio
 
             textBox.BorderStyle = BorderStyle.FixedSingle;
             textBox.BackColor = Color.FromArgb(12, 14, 18);
-            textBox.ForeColor = EcTheme.Text;
-            textBox.Font = EcTheme.FontRegular(10F);
+            textBox.ForeColor = FreeTheme.Text;
+            textBox.Font = FreeTheme.Regular(10F);
+        }
+
+        public static void StyleComboBox(ComboBox comboBox)
+        {
+            if (comboBox == null)
+            {
+                return;
+            }
+
+            comboBox.DropDownStyle = ComboBoxStyle.DropDownList;
+            comboBox.FlatStyle = FlatStyle.Flat;
+            comboBox.BackColor = Color.FromArgb(12, 14, 18);
+            comboBox.ForeColor = Text;
+            comboBox.Font = Regular(10F);
         }
 
         public static void StyleLabel(Label label, bool muted)
@@ -75,7 +89,7 @@ namespace EvneRio
                 return;
             }
 
-            label.ForeColor = muted ? EcTheme.MutedText : EcTheme.Text;
+            label.ForeColor = muted ? FreeTheme.MutedText : FreeTheme.Text;
             label.Font = new Font("Segoe UI", 9F, muted ? FontStyle.Regular : FontStyle.Bold);
         }
     }
