@@ -7,7 +7,9 @@ dotnet build EvneRio.slnx -nologo -v q
 export XDG_CONFIG_HOME="$(mktemp -d)"
 runner="${NUGET_PACKAGES:-$HOME/.nuget/packages}/xunit.runner.console/2.9.3/tools/net48/xunit.console.exe"
 set +e
-mono "$runner" tests/bin/Debug/net48/EvneRio.Tests.dll -noappdomain -parallel none | tee "$XDG_CONFIG_HOME/xunit.log"
+display=""
+[ -n "$DISPLAY" ] || display="xvfb-run -a"
+$display mono "$runner" tests/bin/Debug/net48/EvneRio.Tests.dll -noappdomain -parallel none | tee "$XDG_CONFIG_HOME/xunit.log"
 status=${PIPESTATUS[0]}
 set -e
 summary=$(grep -o 'Total: [0-9]*, Errors: [0-9]*, Failed: [0-9]*, Skipped: [0-9]*' "$XDG_CONFIG_HOME/xunit.log" | tail -n 1)

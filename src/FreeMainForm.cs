@@ -1051,6 +1051,7 @@ namespace EvneRio
 
             StopPositionTimer();
             UpdateMainUi();
+            ReflowLayout();
         }
 
         private void SendFlightButton_Click(object sender, EventArgs e)

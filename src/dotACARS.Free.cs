@@ -372,7 +372,7 @@ namespace EvneRio
                 FlapsPercent =
                     resolvedFlapsPercent,
                 FlapsHandleIndex =
-                    0,
+                    EstimateFlapsHandleIndex(resolvedFlapsPercent, aircraft.FlapsHandleIndex, aircraft.FlapsNumHandlePositions),
                 GearDataAvailable =
                     true,
                 GearPercent =
