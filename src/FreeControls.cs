@@ -300,14 +300,28 @@ namespace EvneRio
         protected override void OnPaint(PaintEventArgs e)
         {
             base.OnPaint(e);
-            using (Font font = FreeTheme.Bold(FontSize))
+            string title = VaProfileManager.Current.GetBrandTitle();
+            float size = FontSize;
+            while (size > 1F)
+            {
+                using (Font trial = FreeTheme.Bold(size))
+                {
+                    SizeF measured = e.Graphics.MeasureString(title, trial);
+                    if (measured.Width <= ClientSize.Width && measured.Height <= ClientSize.Height)
+                        break;
+                }
+
+                size -= 0.5F;
+            }
+
+            using (Font font = FreeTheme.Bold(size))
             using (SolidBrush brush = new SolidBrush(FreeTheme.Text))
             using (StringFormat format = new StringFormat())
             {
                 format.Alignment = Centered ? StringAlignment.Center : StringAlignment.Near;
                 format.LineAlignment = StringAlignment.Center;
                 e.Graphics.TextRenderingHint = System.Drawing.Text.TextRenderingHint.AntiAlias;
-                e.Graphics.DrawString(VaProfileManager.Current.GetBrandTitle(), font, brush, ClientRectangle, format);
+                e.Graphics.DrawString(title, font, brush, ClientRectangle, format);
             }
         }
     }
