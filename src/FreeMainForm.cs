@@ -1051,7 +1051,6 @@ namespace EvneRio
 
             StopPositionTimer();
             UpdateMainUi();
-            ReflowLayout();
         }
 
         private void SendFlightButton_Click(object sender, EventArgs e)
@@ -1366,7 +1365,8 @@ namespace EvneRio
         /// <summary>
         /// Safe to call before the main panel exists, since it returns while connectedLabel is
         /// null. Button visibility and enabled state follow the controller state: import and start
-        /// are shown until the flight ends, then send and discard replace them.
+        /// are shown until the flight ends, then send and discard replace them, laid out in their
+        /// row again.
         /// </summary>
         private void UpdateMainUi()
         {
@@ -1432,6 +1432,7 @@ namespace EvneRio
             discardButton.Visible = controller.FlightEnded;
             importBidButton.Visible = !controller.FlightEnded;
             startFlightButton.Visible = !controller.FlightEnded;
+            ReflowMainLayout();
 
             importBidButton.Enabled = controller.IsLoggedIn && !controller.TrackingActive && !controller.FlightEnded;
             // Start needs a login, an imported bid, a connected simulator and no flight running or

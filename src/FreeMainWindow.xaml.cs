@@ -844,6 +844,10 @@ namespace EvneRio
         {
             string exceptionName = ex != null ? ex.GetType().Name : "Unknown";
             string message = FlattenExceptionMessage(ex);
+            // The file checks below are SimConnect's own; FSUIPC and X-Plane show their exception.
+            if (!connectorName.EndsWith("SimConnect"))
+                return connectorName + " failed: " + message;
+
             string baseDir = AppDomain.CurrentDomain.BaseDirectory;
             string managedSimConnect = System.IO.Path.Combine(baseDir, "Microsoft.FlightSimulator.SimConnect.dll");
             string nativeSimConnect = System.IO.Path.Combine(baseDir, "SimConnect.dll");
@@ -1138,7 +1142,10 @@ namespace EvneRio
             }
             else
             {
-                trackingStatusText.Text = controller.ActiveBid != null ? "Bid imported" : "Live tracking standby";
+                // A simulator connection error stays on the status line until a connector starts.
+                trackingStatusText.Text = !string.IsNullOrWhiteSpace(simulatorConnectionError)
+                    ? Shorten(simulatorConnectionError, 86)
+                    : controller.ActiveBid != null ? "Bid imported" : "Live tracking standby";
                 trackingStatusText.Foreground = Brush("TextBrush");
                 trackingDot.Fill = IsSimulatorConnected() ? Brush("GreenBrush") : Brush("MutedBrush");
                 bidStatusDot.Fill = controller.ActiveBid != null ? Brush("WarningBrush") : Brush("MutedBrush");

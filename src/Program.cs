@@ -132,8 +132,9 @@ namespace EvneRio
         private static string FindRuntimeDependencyPath(string fileName)
         {
             string baseDirectory = AppDomain.CurrentDomain.BaseDirectory;
-            // Fixed candidates are checked in order and the first existing file wins: beside the
-            // exe, then References, then two and three levels up.
+            // Fixed candidates are checked in order and the first existing file inside the exe's
+            // folder wins: beside the exe, then References; files two and three levels up are
+            // outside it and never taken.
             string[] candidates =
             {
                 Path.Combine(baseDirectory, fileName),
@@ -145,7 +146,7 @@ namespace EvneRio
 
             for (int i = 0; i < candidates.Length; i++)
             {
-                if (File.Exists(candidates[i]))
+                if (File.Exists(candidates[i]) && candidates[i].StartsWith(baseDirectory, StringComparison.OrdinalIgnoreCase))
                     return candidates[i];
             }
 
@@ -153,15 +154,16 @@ namespace EvneRio
             {
                 DirectoryInfo directory = new DirectoryInfo(baseDirectory);
                 // Walks at most 8 directories upward, the base directory included, stopping early
-                // at the drive root where Parent is null.
+                // at the drive root where Parent is null; only a file inside the base directory is
+                // taken, never one from a parent directory.
                 for (int i = 0; i < 8 && directory != null; i++, directory = directory.Parent)
                 {
                     string candidate = Path.Combine(directory.FullName, "References", fileName);
-                    if (File.Exists(candidate))
+                    if (File.Exists(candidate) && candidate.StartsWith(baseDirectory, StringComparison.OrdinalIgnoreCase))
                         return candidate;
 
                     candidate = Path.Combine(directory.FullName, "mivoTor.Free.App", "References", fileName);
-                    if (File.Exists(candidate))
+                    if (File.Exists(candidate) && candidate.StartsWith(baseDirectory, StringComparison.OrdinalIgnoreCase))
                         return candidate;
                 }
             }

@@ -1,6 +1,8 @@
 using System;
 using System.Collections.Generic;
+using System.Drawing;
 using System.Linq;
+using System.Reflection;
 using Xunit;
 
 namespace EvneRio.Tests
@@ -137,6 +139,38 @@ namespace EvneRio.Tests
                 Assert.Contains("Registration: CS-BSV", preview);
                 Assert.Contains("Landing Rate: -600 fpm", preview);
                 Assert.Contains("Score: 100", preview);
+            }
+        }
+
+        private static T Field<T>(FreeMainForm form, string name)
+        {
+            return (T)typeof(FreeMainForm).GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(form);
+        }
+
+        [Fact]
+        public void TheWindowLaysOutTheButtonsOfTheFlightsStateWhenTheFlightEndsOrIsDiscarded()
+        {
+            using (CrewCenter crewCenter = new CrewCenter())
+            using (FreeMainForm form = new FreeMainForm())
+            {
+                form.Show();
+                Field<FreeInputField>(form, "urlTextBox").Text = crewCenter.Url;
+                Field<FreeInputField>(form, "pilotIdTextBox").Text = "BSV001";
+                Field<FreeInputField>(form, "passwordTextBox").Text = "bluesky";
+                typeof(FreeMainForm).GetMethod("LoginButton_Click", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(form, new object[] { null, EventArgs.Empty });
+                AcarsFlightController controller = Field<AcarsFlightController>(form, "controller");
+                controller.ImportBid();
+                Fly(1, 0, 0, true, false, 100, 0, 0);
+                controller.ProcessTelemetry(flight[0]);
+                Assert.True(controller.StartFlight("X-Plane Bridge", true).Success);
+                Assert.True(controller.EndFlight().Success);
+
+                FreeRoundedPanel bidCard = Field<FreeRoundedPanel>(form, "bidCard");
+                Assert.Equal(new Point(bidCard.Left, bidCard.Bottom + 24), Field<FreeButton>(form, "sendFlightButton").Location);
+                form.Size = new Size(1200, 760);
+                controller.DiscardFlight();
+                Assert.Equal(new Point(bidCard.Left, bidCard.Bottom + 24), Field<FreeButton>(form, "importBidButton").Location);
+                form.Close();
             }
         }
 
