@@ -5,8 +5,6 @@ using System.Net.Sockets;
 using System.Text;
 using System.Threading;
 
-using SimDataSnapshot = EvneRio.TelemetrySnapshot;
-
 namespace EvneRio
 {
     public class XPlaneBridgeConnector : ISimulatorConnector, IDisposable
@@ -18,7 +16,7 @@ namespace EvneRio
         private UdpClient udpClient;
         private Thread listenerThread;
         private volatile bool listening;
-        private SimDataSnapshot previousSnapshotForVs;
+        private TelemetrySnapshot previousSnapshotForVs;
 
         public string Name
         {
@@ -102,7 +100,7 @@ namespace EvneRio
                     byte[] data = udpClient.Receive(ref remote);
                     string packet = Encoding.UTF8.GetString(data);
 
-                    SimDataSnapshot snapshot;
+                    TelemetrySnapshot snapshot;
                     if (!TryParseTelemetryPacket(packet, out snapshot))
                     {
                         continue;
@@ -134,7 +132,7 @@ namespace EvneRio
             }
         }
 
-        private bool TryParseTelemetryPacket(string packet, out SimDataSnapshot snapshot)
+        private bool TryParseTelemetryPacket(string packet, out TelemetrySnapshot snapshot)
         {
             snapshot = null;
 
@@ -201,7 +199,7 @@ namespace EvneRio
                 headingDegrees %= 360.0;
             }
 
-            snapshot = new SimDataSnapshot();
+            snapshot = new TelemetrySnapshot();
             snapshot.Latitude = latitude;
             snapshot.Longitude = longitude;
             snapshot.AltitudeFeet = altitudeMsl;
@@ -317,7 +315,7 @@ namespace EvneRio
             return value.Trim();
         }
 
-        private double CalculateVerticalSpeed(SimDataSnapshot snapshot, double bridgeVerticalSpeedFpm)
+        private double CalculateVerticalSpeed(TelemetrySnapshot snapshot, double bridgeVerticalSpeedFpm)
         {
             // Prefer the plugin's own V/S when available. Fall back to the
             // difference between packets when the bridge sends 0.
@@ -435,7 +433,7 @@ namespace EvneRio
             }
         }
 
-        private void RaiseTelemetry(SimDataSnapshot snapshot)
+        private void RaiseTelemetry(TelemetrySnapshot snapshot)
         {
             EventHandler<SimulatorTelemetryEventArgs> handler = TelemetryReceived;
             if (handler != null)
