@@ -408,10 +408,9 @@ namespace EvneRio
             };
             // Vertical speed must be computed before previousTelemetryForVs is replaced, because
             // it compares this snapshot with the previous one.
-            TelemetrySnapshot finalSnapshot = snapshot;
-            finalSnapshot.VerticalSpeedFeetPerMinute = CalculateVerticalSpeed(finalSnapshot);
-            previousTelemetryForVs = finalSnapshot;
-            this.RaiseTelemetry(finalSnapshot);
+            snapshot.VerticalSpeedFeetPerMinute = CalculateVerticalSpeed(snapshot);
+            previousTelemetryForVs = snapshot;
+            this.RaiseTelemetry(snapshot);
         }
         /// <summary>
         /// Handles the null padding left in the fixed 256-character title buffer, line breaks and
