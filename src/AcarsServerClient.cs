@@ -67,7 +67,7 @@ namespace EvneRio
         public DateTime? EndedUtc { get; set; }
         public TimeSpan? FlightTime { get; set; }
         public TimeSpan? BlockTime { get; set; }
-        public Int32 ElapsedSeconds { get; set; }
+        public int ElapsedSeconds { get; set; }
 
         public TelemetrySnapshot LastSnapshot { get; set; }
 

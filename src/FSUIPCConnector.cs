@@ -257,19 +257,19 @@ namespace EvneRio
         private double ConvertLatitude(long raw)
         {
             // FSUIPC latitude: 10001750*65536*65536 units per 90 degrees
-            return (double)raw * 90.0 / (10001750.0 * 65536.0 * 65536.0);
+            return raw * 90.0 / (10001750.0 * 65536.0 * 65536.0);
         }
 
         private double ConvertLongitude(long raw)
         {
             // FSUIPC longitude: 65536*65536*65536*65536 units per 360 degrees
-            return (double)raw * 360.0 / (65536.0 * 65536.0 * 65536.0 * 65536.0);
+            return raw * 360.0 / (65536.0 * 65536.0 * 65536.0 * 65536.0);
         }
 
         private double ConvertAltitudeFeet(long raw)
         {
             // FSUIPC altitude: metres*65536*65536, convert raw to feet
-            return ((double)raw / 4294967296.0) * 3.280839895;
+            return (raw / 4294967296.0) * 3.280839895;
         }
 
         /// <summary>
@@ -277,7 +277,7 @@ namespace EvneRio
         /// </summary>
         private double NormalizeControlPercent(int raw)
         {
-            double value = ((double)raw / 16383.0) * 100.0;
+            double value = (raw / 16383.0) * 100.0;
             if (value < 0) value = 0;
             if (value > 100) value = 100;
             return value;
@@ -306,7 +306,7 @@ namespace EvneRio
         /// </summary>
         private double ConvertSignedAngleDegrees(int raw)
         {
-            double degrees = ((double)raw * 360.0) / 4294967296.0;
+            double degrees = (raw * 360.0) / 4294967296.0;
 
             while (degrees > 180.0)
                 degrees -= 360.0;
